@@ -180,6 +180,40 @@ namespace CommunicatorClient_COM
 			return bSuccess;
 		} // CreateClient
 
+		private void CreateCommunicator()
+		{
+			lock (m_MocClientLock)
+			{
+				m_MocClient = new CommunicatorAPI.Messenger();
+				m_MocClient.OnSignin += Communicator_OnSignin;
+				m_MocClient.OnSignout += Communicator_OnSignout;
+				m_MocClient.OnIMWindowCreated += Communicator_OnIMWindowCreated;
+				m_MocClient.OnIMWindowDestroyed += Communicator_OnIMWindowDestroyed;
+				m_MocClient.OnIMWindowContactRemoved += Communicator_OnIMWindowContactRemoved;
+			}
+		} // CreateCommunicator
+
+		private bool DestroyCommunicator()
+		{
+			lock (m_MocClientLock)
+			{
+				if (m_MocClient == null)
+				{
+					return false;
+				} // if
+
+				m_MocClient.OnSignin -= Communicator_OnSignin;
+				m_MocClient.OnSignout -= Communicator_OnSignout;
+				m_MocClient.OnIMWindowCreated -= Communicator_OnIMWindowCreated;
+				m_MocClient.OnIMWindowDestroyed -= Communicator_OnIMWindowDestroyed;
+				m_MocClient.OnIMWindowContactRemoved -= Communicator_OnIMWindowContactRemoved;
+				m_MocClient = null;
+			}
+
+			ResetCommunicatorData();
+			return true;
+		} // DestroyCommunicator
+
 		#endregion
 		#region Set MOC Observer & Send Message to MOC
 
@@ -674,7 +708,7 @@ namespace CommunicatorClient_COM
 					// inside a link cannot break the formatting. Newlines are converted only after
 					// the links are inserted.
 					message = "\n{0} is inviting you to a BELSATEC SESSION.\nTo accept and join it, please press over the next link:\n{1}";
-					message = message.Replace("{0}", m_myLyncNickname);
+					message = message.Replace("{0}", m_myCommunicatorNickname);
 					message = message.Replace("{1}", linkToYes);
 					// replace \n for Windows new line convention
 					message = message.Replace("\n", Environment.NewLine);
@@ -682,7 +716,7 @@ namespace CommunicatorClient_COM
 				else
 				{
 					message = "\n{0} is inviting you to a BELSATEC SESSION.\nTo accept and join it,\n   1) if you are on Corporate LAN, please press over the next link:\n   {1}\n   2) If you are on Internet, please press over the next link:\n   {2}";
-					message = message.Replace("{0}", m_myLyncNickname);
+					message = message.Replace("{0}", m_myCommunicatorNickname);
 					message = message.Replace("{1}", linkToYes);
 					message = message.Replace("{2}", linkToNo);
 					// replace \n for Windows new line convention
