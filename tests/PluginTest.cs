@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CommunicatorClient_COM;
 using Xunit;
@@ -48,6 +49,8 @@ namespace CommunicatorClient_COM.Tests
 
 		public void Dispose()
 		{
+			// A window that the test opened closes two seconds later, and its line stays out of the next test.
+			WaitFor(delegate { return Regex.Matches(Output(), "window \\d+ to ").Count == Regex.Matches(Output(), "window \\d+ closed").Count; });
 			m_plugin.DestroyPlugin();
 			if (m_communicator != null)
 			{
