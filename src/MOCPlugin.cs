@@ -306,14 +306,18 @@ namespace CommunicatorClient_COM
 				if (count > 0)
 				{
 					// A worker is started only when none exists or the last one has ended. A live
-					// worker picks up this request on its next pass over the queue.
-					if ((m_MyThread == null) || ((m_MyThread != null) && (!m_MyThread.IsAlive)))
+					// worker picks up this request on its next pass over the queue: it drops
+					// m_MyThread under the same lock once a pass finds the queue empty.
+					lock (m_arrayRequestOperationsLock)
 					{
-						ThreadStart threadStart = new ThreadStart(ExecuteOperations);
-                        m_MyThread = new Thread(threadStart);
-                        m_MyThread.IsBackground = true;
-						m_MyThread.Start();
-					}//
+						if ((m_MyThread == null) || ((m_MyThread != null) && (!m_MyThread.IsAlive)))
+						{
+							ThreadStart threadStart = new ThreadStart(ExecuteOperations);
+							m_MyThread = new Thread(threadStart);
+							m_MyThread.IsBackground = true;
+							m_MyThread.Start();
+						}//
+					}
 				} // if
 			} // try
 			catch (Exception e)
@@ -959,6 +963,7 @@ namespace CommunicatorClient_COM
 					else
 					{
 						bAbortExecution = true;
+						m_MyThread = null;
 					} // else
 				} // lock
 

@@ -90,7 +90,10 @@ namespace CommunicatorClient_COM
 			// The invitation is stored before any window exists so that a later window
 			// notification can find it by chat id.
 			InvitationStruct newInvitation = new InvitationStruct(chatId, text, contactUri);
-			m_Invitations.Add(newInvitation);	// Add this invitation to the general list of pending ones
+			lock (m_Invitations)
+			{
+				m_Invitations.Add(newInvitation);	// Add this invitation to the general list of pending ones
+			}
 			// The id is narrowed to int here, matching the int that later notifications pass in;
 			// FindInvitation compares it back as a long.
 			SendInvitationIfChatCreated((int)chatId, null);	// Will not work (still no window notified)
@@ -138,15 +141,18 @@ namespace CommunicatorClient_COM
 		/// </summary>
 		private InvitationStruct FindInvitation(long chatId)
 		{
-			int count = m_Invitations.Count;
-			InvitationStruct invitation = null;
-
-			for (int i=0; i<count; i++)
+			lock (m_Invitations)
 			{
-				invitation = (InvitationStruct)m_Invitations[i];
-				if (invitation.chatId == chatId)
+				int count = m_Invitations.Count;
+				InvitationStruct invitation = null;
+
+				for (int i=0; i<count; i++)
 				{
-					return invitation;
+					invitation = (InvitationStruct)m_Invitations[i];
+					if (invitation.chatId == chatId)
+					{
+						return invitation;
+					}
 				}
 			}
 
@@ -155,18 +161,21 @@ namespace CommunicatorClient_COM
 
 		public void RemoveInvitation(long chatId)
 		{
-			int count = m_Invitations.Count;
-			InvitationStruct invitation = null;
-
-			// Removes only the first invitation with this id.
-			for (int i=0; i<count; i++)
+			lock (m_Invitations)
 			{
-				invitation = (InvitationStruct)m_Invitations[i];
-				if (invitation.chatId == chatId)
+				int count = m_Invitations.Count;
+				InvitationStruct invitation = null;
+
+				// Removes only the first invitation with this id.
+				for (int i=0; i<count; i++)
 				{
-					Logger.Filelog("found: [chatId="+chatId+"] -> remove");
-					m_Invitations.RemoveAt(i);
-					return;
+					invitation = (InvitationStruct)m_Invitations[i];
+					if (invitation.chatId == chatId)
+					{
+						Logger.Filelog("found: [chatId="+chatId+"] -> remove");
+						m_Invitations.RemoveAt(i);
+						return;
+					}
 				}
 			}
 
@@ -182,20 +191,25 @@ namespace CommunicatorClient_COM
 		{
 			Logger.Filelog("start");
 
-			int count = m_Invitations.Count;
-			InvitationStruct invitation = null;
-
-			// Walking backwards keeps remaining indexes valid while RemoveAt shifts the list.
-			for (int i=count-1; i>=0; i--)
+			// The list is locked, as every use of it is, because timers, window notifications
+			// and new chats reach it from different threads.
+			lock (m_Invitations)
 			{
-				invitation = (InvitationStruct)m_Invitations[i];
-				if (invitation.waitingToBeClosed)
+				int count = m_Invitations.Count;
+				InvitationStruct invitation = null;
+
+				// Walking backwards keeps remaining indexes valid while RemoveAt shifts the list.
+				for (int i=count-1; i>=0; i--)
 				{
-					Logger.Filelog("close and remove: [chatId="+invitation.chatId+"] [destination="+invitation.destination+"]");
-					// Every flagged invitation has a window, because the flag is set only after
-					// one is stored.
-					invitation.window.Close();
-					m_Invitations.RemoveAt(i);
+					invitation = (InvitationStruct)m_Invitations[i];
+					if (invitation.waitingToBeClosed)
+					{
+						Logger.Filelog("close and remove: [chatId="+invitation.chatId+"] [destination="+invitation.destination+"]");
+						// Every flagged invitation has a window, because the flag is set only after
+						// one is stored.
+						invitation.window.Close();
+						m_Invitations.RemoveAt(i);
+					}
 				}
 			}
 			

@@ -14,6 +14,18 @@ namespace CommunicatorClient_COM.Tests
 		}
 
 		[Fact]
+		public void RequestsSentTogetherAreAllAnswered()
+		{
+			StartPlugin();
+			// Each request goes as soon as the one before is answered, while its worker ends.
+			for (int i = 0; i < 100; i++)
+			{
+				m_plugin.SendMessageToMOC("+REQUEST_ENTITY_BALANCER");
+				Assert.True(SpinWait.SpinUntil(delegate { lock (m_replies) { return m_replies.Count > i; } }, 10000));
+			}
+		}
+
+		[Fact]
 		public void WithoutTheProcessTheClientComesWithTheFirstRequestAfterItStarts()
 		{
 			Assert.True(m_plugin.InitializePlugin());
