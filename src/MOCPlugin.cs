@@ -128,21 +128,21 @@ namespace CommunicatorClient_COM
 				// The client is created only if the process is running. Otherwise the plugin still
 				// reports success, and RunRequest creates the client when a queued request finds
 				// the process running.
-				bool m_isMsnRunning = Utils.IsSomeProcessRunning(LOCAL_PROCESS_TO_DETECT);
+				bool isMsnRunning = Utils.IsSomeProcessRunning(LOCAL_PROCESS_TO_DETECT);
 
 				Logger.Filelog("[VIRTUAL MACHINE        = " + ".NET FRAMEWORK" + " " + Environment.Version.ToString() + "]");
 				Logger.Filelog("[HOST                   = " + Environment.MachineName.ToLower() + "]");
 				Logger.Filelog("[OS VERSION             = " + Utils.GetMachineOS() + " " + Environment.OSVersion.ServicePack + "]");
 				Logger.Filelog("[USERNAME               = " + Environment.UserName.ToString() + "@" + Environment.UserDomainName.ToString() + "]");
 				Logger.Filelog("[WORKING DIR            = " + Environment.CurrentDirectory.ToString() + "]");
-				Logger.Filelog("[Communicator\\Lync running   = " + m_isMsnRunning + "]");
+				Logger.Filelog("[Communicator\\Lync running   = " + isMsnRunning + "]");
 
-				if (!m_isMsnRunning)
+				if (!isMsnRunning)
 				{
 					Logger.Filelog("WARNING: communicator not running. Do NOT create client instance.");
 				} // if
 
-				if (m_isMsnRunning)
+				if (isMsnRunning)
 				{
 					if (!CreateClient())
 					{
@@ -232,8 +232,8 @@ namespace CommunicatorClient_COM
 
 		public bool SendMessageToMOC(string message)
 		{
-			const bool m_bDefaultReply = true;
-            bool m_bReply = m_bDefaultReply;
+			const bool bDefaultReply = true;
+            bool bReply = bDefaultReply;
 
             Operation operation = Operation.none;
             try
@@ -279,17 +279,17 @@ namespace CommunicatorClient_COM
                 {
                     // "+INFO" and "+MODERATION" are accepted but never queued, because the
                     // operation stays none.
-                    m_bReply = true;
+                    bReply = true;
                 }
                 else if (request.ToUpper().StartsWith("+MODERATION "))
                 {
-                    m_bReply = true;
+                    bReply = true;
                 }
 
                 else
                 {
                     Logger.Filelog("warning: unknown request [" + HidePasswordForLog(request) + "] -> not handled");
-                    m_bReply = true;
+                    bReply = true;
                 }
 
 				int count = 0;
@@ -323,12 +323,12 @@ namespace CommunicatorClient_COM
 			catch (Exception e)
 			{
 				Logger.Filelog("error: " + e.ToString());
-				m_bReply = false;
+				bReply = false;
 			} // catch
 
 			// True means the message was accepted, not that it was executed. It is false only when
 			// parsing or queueing threw.
-			return m_bReply;
+			return bReply;
 		} // SendMessageToMOC
 
 		public bool DestroyPlugin()
@@ -372,8 +372,8 @@ namespace CommunicatorClient_COM
                         // If the client process has gone, the COM client is dropped so a stale
                         // instance is not reused. It is recreated by the first request after the
                         // process is back.
-                        bool m_isMsnRunning = Utils.IsSomeProcessRunning(LOCAL_PROCESS_TO_DETECT);
-                        if (!m_isMsnRunning)
+                        bool isMsnRunning = Utils.IsSomeProcessRunning(LOCAL_PROCESS_TO_DETECT);
+                        if (!isMsnRunning)
                         {
                             Logger.Filelog("WARNING: communicator not running. Do NOT create client instance.");
 
