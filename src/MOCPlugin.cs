@@ -98,14 +98,14 @@ namespace CommunicatorClient_COM
 			// reach.
 			lock (m_MocClientLock)
 			{
-				ok = (!(m_MocClient == null));
+				ok = (m_MocClient != null);
 			}
 			return ok;
 		}
 
 		private bool IsObserverOk()
 		{
-			bool ok = (!(m_observer == null));
+			bool ok = (m_observer != null);
 			return ok;
 		}
 
@@ -120,7 +120,6 @@ namespace CommunicatorClient_COM
 			try
 			{
 				Assembly curAssembly = Assembly.GetExecutingAssembly();
-				AssemblyName curAssemblyNameObj = curAssembly.GetName();
 				Logger.Filelog(" ****************** Assembly: " + curAssembly.FullName);
 				Logger.Filelog(" ******************************************************************** ");
 
@@ -235,7 +234,6 @@ namespace CommunicatorClient_COM
 			const bool bDefaultReply = true;
             bool bReply = bDefaultReply;
 
-            Operation operation = Operation.none;
             try
             {
                 // A null message throws here, and the catch returns false.

@@ -73,7 +73,7 @@ namespace CommunicatorClient_COM
 				// StartWindowVisibility must be set to null to avoid errors like:
 				//      Exception from HRESULT: 0x81000506.
 								
-				convoObj = iMessengerAdvanced.StartConversation(CONVERSATION_TYPE.CONVERSATION_TYPE_IM, (object)contactUriList, (object)null, (object)subject, (object)"1", (object)null);
+				convoObj = iMessengerAdvanced.StartConversation(CONVERSATION_TYPE.CONVERSATION_TYPE_IM, contactUriList, null, subject, "1", null);
 
 				// Here we have the new chat session ID
 				chatId = long.Parse(convoObj.ToString());
